@@ -1,0 +1,9 @@
+#pragma warning disable 109
+
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+
+[StructLayout(LayoutKind.Sequential, Size = 88), NativeCppClass]
+public struct _connState
+{
+}
