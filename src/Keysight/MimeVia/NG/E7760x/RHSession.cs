@@ -52,7 +52,7 @@ namespace Keysight.MimeVia.NG.E7760x
 
             if(usbPort == 0)
             {
-                m_pState = RH_NativeMethods.modemInitState(control.pRtosState, (uint)headId);
+                m_pState = Module1.modemInitState(control.pRtosState, (uint)headId);
             }
         }
 
@@ -126,7 +126,7 @@ namespace Keysight.MimeVia.NG.E7760x
                     portName = "0";
                 }
             }
-            RHHardwareControl control = new RHHardwareControl(0, 0, null, null);
+            RHHardwareControl control = new RHHardwareControl(0, null, 0, null, null);
             session = new RHSession(control, 0, (uint)System.Convert.ToInt32(portName));
             return true;
         }
@@ -367,14 +367,14 @@ namespace Keysight.MimeVia.NG.E7760x
             uint errId = CheckId((int)m_headId);
             if (errId != 0) return (int)errId;
 
-            RH_NativeMethods.modemClearLog();
+            Module1.modemClearLog();
             return 0;
         }
         #endregion
 
         private unsafe void FreeState()
         {
-            RH_NativeMethods.modemFreeState(m_pState);
+            Module1.modemFreeState(m_pState);
         }
 
         private uint CheckId(int headId)
@@ -382,7 +382,7 @@ namespace Keysight.MimeVia.NG.E7760x
             int result = 0;
             if (ValidHeadId != null)
             {
-                result = ValidHeadId((int)m_headId);
+                result = (int)ValidHeadId((int)m_headId);
             }
             return (uint)result;
         }
@@ -439,7 +439,7 @@ namespace Keysight.MimeVia.NG.E7760x
         {
             if (disposing)
             {
-                RH_NativeMethods.modemFreeState(m_pState);
+                Module1.modemFreeState(m_pState);
             }
             else
             {

@@ -53,6 +53,19 @@ namespace Keysight.MimeVia.NG.E7760x
         public TimerCallback m_timerCallback;
 
         /// <summary>
+        /// The first port made opens the shared resource-manager session.
+        /// </summary>
+        private USB_State(uint usbPort)
+        {
+            m_viDesc = "ASRL" + usbPort + "::INSTR";
+            m_timerCallback = new TimerCallback(CloseTimerCallback);
+            if (m_usbSession == 0)
+            {
+                AgVisa32.viOpenDefaultRM(out m_usbSession);
+            }
+        }
+
+        /// <summary>
         /// Opening is idempotent: an already open port returns SUCCESS without touching VISA. If an
         /// attribute cannot be set, the fresh handle is closed again and m_isOpen stays false, so
         /// the next call retries from scratch.
