@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 using Keysight.MimeVia.NG.E7760x;
 using Xunit;
@@ -136,12 +137,16 @@ public class HeadTests : IDisposable
     }
 
     [Fact]
-    public void CloseClosesThePort()
+    public void PortClosesOnCloseOrOnceThePacketsStop()
     {
         uint value;
         m_session.ReadLatch(0x0000, 4, out value);
         Assert.True(USB_State.GetUsbState(HEAD_PORT).m_isOpen);
         m_session.Close();
+        Assert.False(USB_State.GetUsbState(HEAD_PORT).m_isOpen);
+
+        m_session.ReadLatch(0x0000, 4, out value);
+        Thread.Sleep(1500);
         Assert.False(USB_State.GetUsbState(HEAD_PORT).m_isOpen);
     }
 

@@ -69,7 +69,7 @@ namespace Keysight.MimeVia.NG.E7760x
                     response = new byte[header[0] | (header[1] << 8)];
                     err = AgVisa32.viRead(state.m_vi, response, response.Length, out count);
                 }
-                if (!IsSuccess(err) || response.Length == 0)
+                if (!IsSuccess(err))
                 {
                     return state.ClosePort(err);
                 }
