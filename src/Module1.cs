@@ -90,10 +90,9 @@ public static unsafe class Module1
     /// </summary>
     public static void modemInitTask(_connState* pState)
     {
-        RtosInfo rtos;
         lock (m_lock)
         {
-            rtos = GetRtos(GetConn(pState));
+            RtosInfo rtos = GetRtos(GetConn(pState));
             if (rtos == null)
             {
                 return;
@@ -104,8 +103,8 @@ public static unsafe class Module1
                 rtos.m_resetLatch.Write(0);
             }
             AddLog(m_eventLog, (rtos.m_statusLatch == null) ? "init: no status latch" : string.Format("init: status 0x{0:X8}", rtos.m_statusLatch.Read()));
+            modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdStartRx);
         }
-        modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdStartRx);
     }
 
     public static void modemFreeState(_connState* pState)
