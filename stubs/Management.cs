@@ -1,7 +1,7 @@
 /*
  * Stand-in for Windows' WMI (System.Management), with the members that finding the head calls.
  * Win32_SerialPort lists the stand-in radio head's USB serial port when RH_STUB_PORT plugs it in;
- * other classes list nothing.
+ * other classes list nothing. It holds nothing unmanaged, so Dispose has nothing to release.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private ObjectQuery m_query;
 
@@ -47,9 +47,13 @@ namespace System.Management
             }
             return found;
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         internal List<ManagementObject> m_objects = new List<ManagementObject>();
 
@@ -57,15 +61,23 @@ namespace System.Management
         {
             return m_objects.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         internal Dictionary<string, object> m_properties = new Dictionary<string, object>();
 
         public object this[string propertyName]
         {
             get { return m_properties[propertyName]; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

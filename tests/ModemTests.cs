@@ -137,10 +137,17 @@ public class ModemTests : IDisposable
         RHHardwareControl control = new RHHardwareControl(0, new MockSession(), 0, null, null);
         control.Dispose();
         m_session.Dispose();
+        m_control.Dispose();
+        // The blocks made next may take the freed addresses; a second Dispose leaves them alone.
+        control = new RHHardwareControl(0, new MockSession(), 2, null, null);
+        control.Init();
+        RHSession session = control.CreateSession(4);
         m_session.Dispose();
         m_control.Dispose();
-        m_control.Dispose();
+        Assert.Contains("head 4: modem,", Printed(() => session.PrintStatus()));
         Assert.Equal(0, m_session.PrintStatus());
+        session.Dispose();
+        control.Dispose();
     }
 
     [Fact]

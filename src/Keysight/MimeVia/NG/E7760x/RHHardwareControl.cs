@@ -58,7 +58,7 @@ namespace Keysight.MimeVia.NG.E7760x
         private bool SW2_isPressed;
         /// <summary>
         /// A pending simulated button request; checkSwitches reads it once and resets it to
-        /// TB_NONE.
+        /// TB_NONE, unless a later push has replaced it meanwhile.
         /// </summary>
         private RH_TestButton testButton;
         /// <summary>
@@ -374,6 +374,7 @@ namespace Keysight.MimeVia.NG.E7760x
             {
                 ShutdownOnFinalize();
             }
+            m_pRtosState = null;
         }
 
         public void Dispose()
@@ -453,8 +454,9 @@ namespace Keysight.MimeVia.NG.E7760x
                 SW2_hasChanged = true;
             }
 
-            // Consumes the request so the press is reported only once.
-            testButton = RH_TestButton.TB_NONE;
+            // Consumes the request so the press is reported only once; a push that came in since
+            // the read stays pending for the next call.
+            Interlocked.CompareExchange(ref testButton, RH_TestButton.TB_NONE, button);
         }
 
 

@@ -91,13 +91,13 @@ namespace Keysight.MimeVia.NG.E7760x
             //Get Serial Port Collections
             ObjectQuery oQuery = new ObjectQuery("SELECT * FROM Win32_SerialPort");
             //Execute the query
-            ManagementObjectSearcher oSearcher = new ManagementObjectSearcher(oMs, oQuery);
+            using ManagementObjectSearcher oSearcher = new ManagementObjectSearcher(oMs, oQuery);
 
             String portName = null;
 
             Regex regex = new Regex(@"(COM)(\d+)");
 
-            ManagementObjectCollection queryCollection = oSearcher.Get();
+            using ManagementObjectCollection queryCollection = oSearcher.Get();
             foreach (ManagementObject item in queryCollection)
             {
                 string pnpdvcID = item["PNPDeviceID"].ToString();
@@ -112,6 +112,7 @@ namespace Keysight.MimeVia.NG.E7760x
                         portName = match.Groups[2].Value;
                     }
                 }
+                item.Dispose();
             }
 
             if (portName == null)
@@ -445,6 +446,7 @@ namespace Keysight.MimeVia.NG.E7760x
             {
                 this.FreeState();
             }
+            m_pState = null;
         }
 
         #region IDisposable Members

@@ -2,10 +2,10 @@
  * Keeps one lazily created state object per USB port number below 64, each holding a VISA
  * instrument handle that is opened on demand and closed either directly or by a one-shot
  * delayed-close timer. All ports share the static resource-manager session passed to viOpen.
- * OpenPort, ClosePort, StartTimer and StopTimer all lock on the port's descriptor string, so they
- * serialize per port. A close timer carries the id that was current when it was armed, and
- * StopTimer bumps that id, so a timer that fires after being stopped finds a mismatch and leaves
- * the port alone.
+ * OpenPort, ClosePort, StartTimer, StopTimer and the close timer's callback all lock on the port's
+ * descriptor string, so they serialize per port. A close timer carries the id that was current
+ * when it was armed, and StopTimer bumps that id, so a timer that fires after being stopped finds
+ * a mismatch and leaves the port alone.
  */
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -30,11 +30,14 @@ namespace Keysight.MimeVia.NG.E7760x
             {
                 return null;
             }
-            if ( states[usbPort] == null )
+            lock ( states )
             {
-                states[usbPort] = new USB_State(usbPort);
+                if ( states[usbPort] == null )
+                {
+                    states[usbPort] = new USB_State(usbPort);
+                }
+                return states[usbPort];
             }
-            return states[usbPort];
         }
 
         /// <summary>
@@ -170,10 +173,13 @@ namespace Keysight.MimeVia.NG.E7760x
         /// </summary>
         private void CloseTimerCallback(object obj)
         {
-            if ((int)obj == m_closeTimerId)
+            lock (m_viDesc)
             {
-                m_closeTimer = null;
-                ClosePort(0);
+                if ((int)obj == m_closeTimerId)
+                {
+                    m_closeTimer = null;
+                    ClosePort(0);
+                }
             }
         }
 
