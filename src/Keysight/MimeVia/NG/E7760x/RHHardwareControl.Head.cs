@@ -272,11 +272,11 @@ namespace Keysight.MimeVia.NG.E7760x
             {
                 if (sw1Pressed() && pState != null)
                 {
-                    Module1.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdStartTx);
+                    RH_NativeMethods.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdStartTx);
                 }
                 if (pState != null)
                 {
-                    errors += Module1.modemTestSpi(pState, TEST_BURST);
+                    errors += RH_NativeMethods.modemTestSpi(pState, TEST_BURST);
                     words += TEST_BURST;
                     if (watch.ElapsedMilliseconds >= 1000)
                     {

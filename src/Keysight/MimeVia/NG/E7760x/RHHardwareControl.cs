@@ -1,7 +1,7 @@
 /*
  * Exposes a radio head's modem to the driver through RHSession objects. The modem can be reached
  * over PCIe or through USB ports managed by USB_State. Most calls pass the session's native
- * connection state to Module1 routines. The diagnostic calls lock on this instance so they do not
+ * connection state to RH_NativeMethods routines. The diagnostic calls lock on this instance so they do not
  * interleave. SetModemDebugMode acts as a dispatcher: it starts or stops the throughput thread,
  * queues simulated button presses that checkSwitches turns into one-time press and release edges,
  * or writes modem commands. Static wrappers let native code call back into the owning instance via
@@ -93,22 +93,22 @@ namespace Keysight.MimeVia.NG.E7760x
 
         private unsafe void ShutdownOnDispose()
         {
-            Module1.modemShutdown(m_pRtosState);
+            RH_NativeMethods.modemShutdown(m_pRtosState);
         }
 
         public unsafe void Init()
         {
             // This instance goes into the native state; the proxy wrappers cast modemGetUserData
             // back to RHHardwareControl.
-            m_pRtosState = Module1.modemInitMain( m_pcieSession, m_pcieBar, m_resetLatch, m_statusLatch, this );
+            m_pRtosState = RH_NativeMethods.modemInitMain( m_pcieSession, m_pcieBar, m_resetLatch, m_statusLatch, this );
             // The native init task runs only for a real PCIe session or when there is none; a
             // simulated PCIe session skips it. The temporary connection state is freed right
             // after.
             if (m_pcieSession == null || !m_pcieSession.IsSimulated)
             {
-                _connState* pState = Module1.modemInitState(m_pRtosState,0);
-                Module1.modemInitTask(pState);
-                Module1.modemFreeState(pState);
+                _connState* pState = RH_NativeMethods.modemInitState(m_pRtosState,0);
+                RH_NativeMethods.modemInitTask(pState);
+                RH_NativeMethods.modemFreeState(pState);
             }
         }
 
@@ -142,7 +142,7 @@ namespace Keysight.MimeVia.NG.E7760x
             }
             // The debug value from the modem is returned as the result code, so callers cannot
             // tell it apart from error codes by type alone.
-            return (int)Module1.modemGetDebugData(session.pConnState, (uint)debugItem );
+            return (int)RH_NativeMethods.modemGetDebugData(session.pConnState, (uint)debugItem );
         }
 
         public unsafe int SetModemDebugMode(RHSession session, RH_ModemTestMode debugMode)
@@ -158,14 +158,14 @@ namespace Keysight.MimeVia.NG.E7760x
                 // the modem restarts receiving from a quiet state.
                 case RH_ModemTestMode.OFF:
                     ThroughputTest(session, false);     // Stop throughput test if still running
-                    Module1.modemSetCwTxMode( pState, false );
+                    RH_NativeMethods.modemSetCwTxMode( pState, false );
                     resetModem(pState);
                     break;
                 case RH_ModemTestMode.SYNC:
                     SyncHead(session);
                     break;
                 case RH_ModemTestMode.RX_TEST:
-                    Module1.modemCmdWrite( pState, (uint)AL_MB_COMMANDS.cmdStartRx );
+                    RH_NativeMethods.modemCmdWrite( pState, (uint)AL_MB_COMMANDS.cmdStartRx );
                     break;
                 case RH_ModemTestMode.TP_TEST:
                     ThroughputTest(session, true);
@@ -180,11 +180,11 @@ namespace Keysight.MimeVia.NG.E7760x
                     break;
                 case RH_ModemTestMode.FS_CAL:
                     // Receive is stopped before transmit is started.
-                    Module1.modemCmdWrite( pState, (uint)AL_MB_COMMANDS.cmdStopRx );
-                    Module1.modemCmdWrite( pState, (uint)AL_MB_COMMANDS.cmdStartTx );
+                    RH_NativeMethods.modemCmdWrite( pState, (uint)AL_MB_COMMANDS.cmdStopRx );
+                    RH_NativeMethods.modemCmdWrite( pState, (uint)AL_MB_COMMANDS.cmdStartTx );
                     break;
                 case RH_ModemTestMode.TX_CW:
-                    Module1.modemSetCwTxMode( pState, true );
+                    RH_NativeMethods.modemSetCwTxMode( pState, true );
                     break;
                 // Any unlisted mode returns an error without touching the modem.
                 default:
@@ -199,7 +199,7 @@ namespace Keysight.MimeVia.NG.E7760x
             {
                 return (int)ReturnCodes.E_MODEM_API_INVALID_SESSION;
             }
-            Module1.modemSetTxPower( session.pConnState, txPower );
+            RH_NativeMethods.modemSetTxPower( session.pConnState, txPower );
             return (int)ReturnCodes.SUCCESS;
         }
 
@@ -225,7 +225,7 @@ namespace Keysight.MimeVia.NG.E7760x
                 _connState* pConnState = session.pConnState;
                 if (pConnState != null)
                 {
-                    Module1.modemPrintStatus(pConnState);
+                    RH_NativeMethods.modemPrintStatus(pConnState);
                 }
             }
             return (int)ReturnCodes.SUCCESS;
@@ -238,7 +238,7 @@ namespace Keysight.MimeVia.NG.E7760x
                 _connState* pConnState = session.pConnState;
                 if (pConnState != null)
                 {
-                    Module1.modemPrintErrors(pConnState);
+                    RH_NativeMethods.modemPrintErrors(pConnState);
                 }
             }
             return (int)ReturnCodes.SUCCESS;
@@ -251,7 +251,7 @@ namespace Keysight.MimeVia.NG.E7760x
                 _connState* pConnState = session.pConnState;
                 if (pConnState != null)
                 {
-                    Module1.modemClearErrors(pConnState);
+                    RH_NativeMethods.modemClearErrors(pConnState);
                 }
             }
             return (int)ReturnCodes.SUCCESS;
@@ -266,7 +266,7 @@ namespace Keysight.MimeVia.NG.E7760x
                 {
                     // With connection state, the modem's SPI test result is returned; without it,
                     // SUCCESS is returned.
-                    return (int)Module1.modemTestSpi(pConnState, count);
+                    return (int)RH_NativeMethods.modemTestSpi(pConnState, count);
                 }
             }
             return (int)ReturnCodes.SUCCESS;
@@ -279,9 +279,9 @@ namespace Keysight.MimeVia.NG.E7760x
                 _connState* pConnState = session.pConnState;
                 if (pConnState != null)
                 {
-                    Module1.modemDumpLog( pConnState );
+                    RH_NativeMethods.modemDumpLog( pConnState );
                     // The global event log is dumped as well as the per-connection modem log.
-                    Module1.dumpEventLog();
+                    RH_NativeMethods.dumpEventLog();
                 }
             }
             return (int)ReturnCodes.SUCCESS;
@@ -290,7 +290,7 @@ namespace Keysight.MimeVia.NG.E7760x
         public int ClearLog(RHSession session)
         {
             // Clears a module-wide log, so the session is not consulted and no lock is taken.
-            Module1.modemClearLog();
+            RH_NativeMethods.modemClearLog();
             return (int)ReturnCodes.SUCCESS;
         }
 
@@ -354,7 +354,7 @@ namespace Keysight.MimeVia.NG.E7760x
 
         private unsafe void ShutdownOnFinalize()
         {
-            Module1.modemShutdown(m_pRtosState);
+            RH_NativeMethods.modemShutdown(m_pRtosState);
         }
 
 
@@ -368,7 +368,7 @@ namespace Keysight.MimeVia.NG.E7760x
             // Both paths release the native state through modemShutdown.
             if (disposing)
             {
-                Module1.modemShutdown(m_pRtosState);
+                RH_NativeMethods.modemShutdown(m_pRtosState);
             }
             else
             {
@@ -471,7 +471,7 @@ namespace Keysight.MimeVia.NG.E7760x
 
         private unsafe void resetModem( _connState* pState )
         {
-            _rtosState* pRtosState = Module1.modemGetRtosState( pState );
+            _rtosState* pRtosState = RH_NativeMethods.modemGetRtosState( pState );
             // Without RTOS state there is no modem to command, so nothing is sent.
             if (pRtosState == null)
             {
@@ -480,15 +480,15 @@ namespace Keysight.MimeVia.NG.E7760x
             // Receive is stopped and the modem is stepped through TX test and retrain, with a 20
             // ms pause after each command. Its software state and errors are then reset before
             // receive restarts.
-            Module1.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdStopRx);
-            Module1.Sleep(20);
-            Module1.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdTxTestMode);
-            Module1.Sleep(20);
-            Module1.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.CmdRetrainMode);
-            Module1.Sleep(20);
-            Module1.modemResetState(pState);
-            Module1.modemClearErrors(pState);
-            Module1.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdStartRx);
+            RH_NativeMethods.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdStopRx);
+            RH_NativeMethods.Sleep(20);
+            RH_NativeMethods.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdTxTestMode);
+            RH_NativeMethods.Sleep(20);
+            RH_NativeMethods.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.CmdRetrainMode);
+            RH_NativeMethods.Sleep(20);
+            RH_NativeMethods.modemResetState(pState);
+            RH_NativeMethods.modemClearErrors(pState);
+            RH_NativeMethods.modemCmdWrite(pState, (uint)AL_MB_COMMANDS.cmdStartRx);
         }
 
         /// <summary>
@@ -534,7 +534,7 @@ namespace Keysight.MimeVia.NG.E7760x
         {
             // The owner is recovered from the RTOS state's user data; with no owner the wait
             // reports false.
-            RHHardwareControl rhHwCtrl = (RHHardwareControl)Module1.modemGetUserData(pRtosState);
+            RHHardwareControl rhHwCtrl = (RHHardwareControl)RH_NativeMethods.modemGetUserData(pRtosState);
             if (rhHwCtrl != null)
             {
                 return rhHwCtrl.m_proxyWaitDelegate(rhHwCtrl, instNum, isRxWait, timeout);
@@ -553,7 +553,7 @@ namespace Keysight.MimeVia.NG.E7760x
             UInt32 timeout)
         {
             // With no owner the transfer is skipped and pData is left unchanged.
-            RHHardwareControl rhHwCtrl = (RHHardwareControl)Module1.modemGetUserData(pRtosState);
+            RHHardwareControl rhHwCtrl = (RHHardwareControl)RH_NativeMethods.modemGetUserData(pRtosState);
             if (rhHwCtrl != null)
             {
                 rhHwCtrl.m_proxyTransferDelegate(rhHwCtrl, instNum, reg, pData, dataSize, isRead, timeout);

@@ -52,7 +52,7 @@ namespace Keysight.MimeVia.NG.E7760x
 
             if(usbPort == 0)
             {
-                m_pState = Module1.modemInitState(control.pRtosState, (uint)headId);
+                m_pState = RH_NativeMethods.modemInitState(control.pRtosState, (uint)headId);
             }
         }
 
@@ -368,14 +368,14 @@ namespace Keysight.MimeVia.NG.E7760x
             uint errId = CheckId((int)m_headId);
             if (errId != 0) return (int)errId;
 
-            Module1.modemClearLog();
+            RH_NativeMethods.modemClearLog();
             return 0;
         }
         #endregion
 
         private unsafe void FreeState()
         {
-            Module1.modemFreeState(m_pState);
+            RH_NativeMethods.modemFreeState(m_pState);
         }
 
         private uint CheckId(int headId)
@@ -440,7 +440,7 @@ namespace Keysight.MimeVia.NG.E7760x
         {
             if (disposing)
             {
-                Module1.modemFreeState(m_pState);
+                RH_NativeMethods.modemFreeState(m_pState);
             }
             else
             {

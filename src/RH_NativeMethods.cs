@@ -13,7 +13,7 @@ using System.Threading;
 
 using Keysight.MimeVia.NG.Core.IO;
 
-public static unsafe class Module1
+public static unsafe class RH_NativeMethods
 {
     const uint REG_MAILBOX = 0;
     const uint REG_TX_POWER = 1;
