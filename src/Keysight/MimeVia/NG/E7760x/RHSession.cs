@@ -206,9 +206,7 @@ namespace Keysight.MimeVia.NG.E7760x
 
             if (m_control.IsSimulated(this))
             {
-                uint latchCache = 0;
-                GetSimLatches().TryGetValue(latch, out latchCache);
-                latchValue = latchCache;                
+                GetSimLatches().TryGetValue(latch, out latchValue);
                 return 0;                                
             }
 
@@ -380,12 +378,12 @@ namespace Keysight.MimeVia.NG.E7760x
 
         private uint CheckId(int headId)
         {
-            int result = 0;
+            uint result = 0;
             if (ValidHeadId != null)
             {
-                result = (int)ValidHeadId((int)m_headId);
+                result = ValidHeadId((int)m_headId);
             }
-            return (uint)result;
+            return result;
         }
 
         private Dictionary<uint, uint> GetSimLatches()
