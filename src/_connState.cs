@@ -1,5 +1,3 @@
-#pragma warning disable 109
-
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 
