@@ -19,7 +19,6 @@ namespace CrtSupport
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
                 base.Push(handler);
@@ -53,7 +52,6 @@ namespace CrtSupport
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
                 foreach (EventHandler current in this)
                 {
