@@ -1,11 +1,11 @@
 /*
  * Exposes a radio head's modem to the driver through RHSession objects. The modem can be reached
  * over PCIe or through USB ports managed by USB_State. Most calls pass the session's native
- * connection state to RH_NativeMethods routines. The diagnostic calls lock on this instance so they do not
- * interleave. SetModemDebugMode acts as a dispatcher: it starts or stops the throughput thread,
- * queues simulated button presses that checkSwitches turns into one-time press and release edges,
- * or writes modem commands. Static wrappers let native code call back into the owning instance via
- * the user data stored in the RTOS state.
+ * connection state to RH_NativeMethods routines. The diagnostic calls lock on this instance so they
+ * do not interleave. SetModemDebugMode acts as a dispatcher: it starts or stops the throughput
+ * thread, queues simulated button presses that checkSwitches turns into one-time press and release
+ * edges, or writes modem commands. Static wrappers let native code call back into the owning
+ * instance via the user data stored in the RTOS state.
  */
 using System;
 using System.Linq;
